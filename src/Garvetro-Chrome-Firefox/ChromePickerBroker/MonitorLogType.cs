@@ -1,0 +1,11 @@
+namespace ChromePickerBroker
+{
+	internal enum MonitorLogType
+	{
+		Picker,
+		Broker,
+		Error,
+		Info,
+		Garvetro
+	}
+}
