@@ -113,6 +113,11 @@ namespace ChromePickerBroker
             });
         }
 
+        private void closeButton_Click(object sender, EventArgs e)
+        {
+            Close();
+        }
+
         protected override void Dispose( bool disposing )
         {
             if( disposing && (components != null) )
@@ -139,6 +144,7 @@ namespace ChromePickerBroker
             this.closeButton.TabIndex = 0;
             this.closeButton.Text = "Schliessen";
             this.closeButton.UseVisualStyleBackColor = true;
+            this.closeButton.Click += new System.EventHandler(this.closeButton_Click);
             // 
             // logRichTextBox
             // 
