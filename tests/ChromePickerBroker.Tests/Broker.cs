@@ -28,6 +28,9 @@ namespace ChromePickerBroker.Tests
 			return message.ToString();
 		}
 
+		// A reply as the broker's WriteResponse writes it.
+		internal static string Reply(string msg, string value) => "{\"msg\": \"" + msg + "\",\"value\": \"" + value + "\"}";
+
 		// The reply without its length prefix, or null when the broker wrote none.
 		internal static string Send(string message)
 		{

@@ -70,7 +70,7 @@ namespace ChromePickerBroker.Tests
 		public void Handshake_RepliesTheAssemblyVersion()
 		{
 			string version = AssemblyName.GetAssemblyName(Broker.Exe).Version.ToString();
-			Assert.Equal("{\"msg\": \"Version\",\"value\": \"" + version + "\"}", Broker.Send(Broker.Message("Handshake")));
+			Assert.Equal(Broker.Reply("Version", version), Broker.Send(Broker.Message("Handshake")));
 		}
 
 		[Fact]
@@ -119,7 +119,7 @@ namespace ChromePickerBroker.Tests
 		{
 			long traced = File.Exists(Broker.TraceFile) ? new FileInfo(Broker.TraceFile).Length : 0;
 
-			Assert.Equal("{\"msg\": \"Success\",\"value\": \"0\"}", Broker.Send("{\"msg\": \"Handshake\""));
+			Assert.Equal(Broker.Reply("Success", "0"), Broker.Send("{\"msg\": \"Handshake\""));
 			Assert.Null(Broker.Send(Broker.Message("NoSuchMessage")));
 
 			string trace = File.ReadAllText(Broker.TraceFile).Substring((int)traced);
