@@ -78,9 +78,9 @@ void *CreateFile(const char *fileName, uint32_t access, uint32_t share, void *se
 	setsockopt(sock, SOL_SOCKET, SO_RCVLOWAT, &whole, sizeof whole);
 
 	MonoClass *file = mono_class_from_name(mono_get_corlib(), "System.IO", "File");
-	int openMode = 3; /* FileMode.Open */
-	void *args[] = { mono_string_new(mono_domain_get(), "/dev/null"), &openMode };
-	MonoObject *stream = mono_runtime_invoke(mono_class_get_method_from_name(file, "Open", 2), NULL, args, NULL);
+	int openMode = 3, readWrite = 3; /* FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite */
+	void *args[] = { mono_string_new(mono_domain_get(), "/dev/null"), &openMode, &readWrite, &readWrite };
+	MonoObject *stream = mono_runtime_invoke(mono_class_get_method_from_name(file, "Open", 4), NULL, args, NULL);
 	MonoObject *handle = call(stream, "get_SafeFileHandle");
 	int fd = (int)*(intptr_t *)mono_object_unbox(call(handle, "DangerousGetHandle"));
 	call(handle, "SetHandleAsInvalid");

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -57,6 +58,13 @@ namespace ChromePickerBroker.Tests
 				Assert.Equal(output.Length - 4, BitConverter.ToInt32(output, 0));
 				return Encoding.UTF8.GetString(output, 4, output.Length - 4);
 			}
+		}
+
+		internal static bool WaitFor(Func<bool> condition)
+		{
+			for (int i = 0; i < 100 && !condition(); i++)
+				Thread.Sleep(100);
+			return condition();
 		}
 
 		internal static string TraceFile => Path.Combine(PickerData, "Garvetro Chrome Picker Protocol.txt");

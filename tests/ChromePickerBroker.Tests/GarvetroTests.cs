@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 
@@ -24,17 +23,22 @@ namespace ChromePickerBroker.Tests
 			Directory.Delete(_folder, true);
 		}
 
-		static bool WaitFor(Func<bool> condition)
-		{
-			for (int i = 0; i < 100 && !condition(); i++)
-				Thread.Sleep(100);
-			return condition();
-		}
-
 		[Fact]
-		public void GetGarvetroRunningState_IsFalseWithoutItsWindow()
+		public void GetGarvetroRunningState_IsFalseUntilRunGarvetroStartsTheStandIn()
 		{
 			Assert.Equal(Broker.Reply("GarvetroRunningState", "false"), Broker.Send(Broker.Message("GetGarvetroRunningState")));
+
+			using (var key = Registry.CurrentUser.CreateSubKey(GarvetroKey))
+				key.SetValue("Path", StandIn.Script);
+			try
+			{
+				Assert.Equal(Broker.Reply("Success", "true"), Broker.Send(Broker.Message("RunGarvetro")));
+				Assert.True(Broker.WaitFor(StandIn.Running));
+			}
+			finally
+			{
+				StandIn.StopAll();
+			}
 		}
 
 		[Fact]
@@ -42,14 +46,14 @@ namespace ChromePickerBroker.Tests
 		{
 			Assert.Equal(Broker.Reply("Success", "false"), Broker.Send(Broker.Message("RunGarvetro")));
 
-			string script = Path.Combine(_folder, "Garvetro");
+			string script = Path.Combine(_folder, "start");
 			File.WriteAllText(script, "#!/bin/sh\ntouch started\n");
 			Process.Start("chmod", "+x \"" + script + "\"").WaitForExit();
 			using (var key = Registry.CurrentUser.CreateSubKey(GarvetroKey))
 				key.SetValue("Path", script);
 
 			Assert.Equal(Broker.Reply("Success", "true"), Broker.Send(Broker.Message("RunGarvetro")));
-			Assert.True(WaitFor(() => File.Exists(Path.Combine(_folder, "started"))));
+			Assert.True(Broker.WaitFor(() => File.Exists(Path.Combine(_folder, "started"))));
 		}
 	}
 }
