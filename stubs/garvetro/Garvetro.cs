@@ -62,7 +62,11 @@ namespace Garvetro
 					Marshal.StructureToPtr(answer, buffer, false);
 					Marshal.Copy(buffer, reply, 0, Marshal.SizeOf(answer));
 					Marshal.FreeHGlobal(buffer);
-					pipe.Write(reply, 0, size);
+					// written in two parts, as a pipe may hand over a large reply: a read returns what has arrived
+					pipe.Write(reply, 0, 1024);
+					pipe.Flush();
+					System.Threading.Thread.Sleep(50);
+					pipe.Write(reply, 1024, size - 1024);
 					pipe.Flush();
 				}
 				pipe = next;
@@ -102,6 +106,8 @@ namespace Garvetro
 				case "Import":
 					{
 						var reference = new Reference { Id = Guid.NewGuid().ToString(), Text = Content(request), Format = request.ImportFormat };
+						if (string.IsNullOrEmpty(reference.Text))
+							break; // nothing to import
 						_references.Add(reference);
 						reply.Argument = "1";
 						reply.ArgumentEx = reference.Id;

@@ -58,7 +58,8 @@ static MonoObject *call(MonoObject *object, const char *name)
 
 /* kernel32: "\\.\pipe\NAME" is the Unix socket where Mono's NamedPipeServerStream("NAME") listens.
  * Mono's FileStream takes only handles that Mono opened: open /dev/null through the runtime,
- * let go of its handle, and put the connected socket on that descriptor. */
+ * let go of its handle, and put the connected socket on that descriptor. As on a Windows pipe,
+ * a read returns what has arrived. */
 void *CreateFile(const char *fileName, uint32_t access, uint32_t share, void *security,
 	uint32_t disposition, uint32_t flags, void *templateFile)
 {
@@ -74,8 +75,6 @@ void *CreateFile(const char *fileName, uint32_t access, uint32_t share, void *se
 			close(sock);
 		return (void *)-1;
 	}
-	int whole = INT_MAX; /* a read waits for all it asks, or the end */
-	setsockopt(sock, SOL_SOCKET, SO_RCVLOWAT, &whole, sizeof whole);
 
 	MonoClass *file = mono_class_from_name(mono_get_corlib(), "System.IO", "File");
 	int openMode = 3, readWrite = 3; /* FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite */

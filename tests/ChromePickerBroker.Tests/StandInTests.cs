@@ -1,3 +1,5 @@
+using System.IO;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -21,6 +23,7 @@ namespace ChromePickerBroker.Tests
 			Assert.Equal(Broker.Reply("Success", "true"), Broker.Send(Broker.Message("SendImport", "RIS", Ris)));
 			Assert.Equal(Broker.Reply("Success", "true"), Broker.Send(Broker.Message("CreateNewReference", "BibTeX", "@book{picked, title={Picked}}")));
 			Assert.Equal(Broker.Reply("Success", "true"), Broker.Send(Broker.Message("SendHunterImport", "", Ris)));
+			Assert.Equal(Broker.Reply("Success", "false"), Broker.Send(Broker.Message("SendImport", "RIS", "")));
 
 			string id = ImportEx(Ris);
 			Assert.Equal(Broker.Reply("Success", "1"), Broker.Send(Broker.Message("SendTitleData", "Abstract", "An abstract", id)));
@@ -46,6 +49,24 @@ namespace ChromePickerBroker.Tests
 			Assert.True(JToken.DeepEquals(StandIn.Data["projects"], JArray.Parse(Broker.Send(Broker.Message("GetProjects")))));
 			Assert.True(JToken.DeepEquals(StandIn.Data["isbnTransformers"], JArray.Parse(Broker.Send(Broker.Message("GetIsbnTransformers")))));
 			Assert.Equal(Broker.Reply("GetGarvetroSettings", "de;APA"), Broker.Send(Broker.Message("GetGarvetroSettings", "", "Language;CitationStyle")));
+			var userName = JObject.Parse(Broker.Send(Broker.Message("GetGarvetroSettings", "", "UserName")));
+			Assert.Equal((string)StandIn.Data["settings"]["UserName"], (string)userName["value"]);
+		}
+
+		[Fact]
+		public void Questions_WhenTheWindowIsThereButThePipeFails_AreAnsweredAsWithoutGarvetro()
+		{
+			string pipe = Directory.GetFiles("/tmp", "CoreFxPipe_Garvetro4PickerPipe*").Single();
+			File.Move(pipe, pipe + ".away");
+			try
+			{
+				Assert.Equal(Broker.Reply("GarvetroRunningState", "false"), Broker.Send(Broker.Message("ContainsGarvetroEntityId", "", "no-such-id")));
+				Assert.Equal("[]", Broker.Send(Broker.Message("GetProjects")));
+			}
+			finally
+			{
+				File.Move(pipe + ".away", pipe);
+			}
 		}
 
 		[Fact]

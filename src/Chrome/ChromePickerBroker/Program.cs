@@ -336,16 +336,17 @@ namespace ChromePickerBroker
 
 		private static void WriteResponse(string msg, string val)
 		{
-			string responseText = "{\"msg\": \"" + msg + "\"";
-			responseText += ",\"value\": \"" + val + "\"}";
-			int messageLength = responseText.Length;
+			string responseText = "{\"msg\": " + JsonConvert.ToString(msg);
+			responseText += ",\"value\": " + JsonConvert.ToString(val) + "}";
+			byte[] bytes = UTF8Encoding.UTF8.GetBytes(responseText);
+			int messageLength = bytes.Length;
 
 			Stream os = Console.OpenStandardOutput();
 			os.WriteByte((Byte)((messageLength >> 0) & 0xFF));
 			os.WriteByte((Byte)((messageLength >> 8) & 0xFF));
 			os.WriteByte((Byte)((messageLength >> 16) & 0xFF));
 			os.WriteByte((Byte)((messageLength >> 24) & 0xFF));
-			Console.Write(responseText);
+			os.Write(bytes, 0, bytes.Length);
 		}
 
 		private static void WriteJSONResponse(string response)
@@ -362,14 +363,15 @@ namespace ChromePickerBroker
 		{
 
 
-			int messageLength = response.Length;
+			byte[] bytes = UTF8Encoding.UTF8.GetBytes(response);
+			int messageLength = bytes.Length;
 
 			Stream os = Console.OpenStandardOutput();
 			os.WriteByte((Byte)((messageLength >> 0) & 0xFF));
 			os.WriteByte((Byte)((messageLength >> 8) & 0xFF));
 			os.WriteByte((Byte)((messageLength >> 16) & 0xFF));
 			os.WriteByte((Byte)((messageLength >> 24) & 0xFF));
-			Console.Write(response);
+			os.Write(bytes, 0, bytes.Length);
 		}
 	}
 }

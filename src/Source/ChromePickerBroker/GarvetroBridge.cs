@@ -108,7 +108,7 @@ namespace ChromePickerBroker
                     Argument = identifier
                 };
                 var result = SendPipeDataSync<GarvetroPickerPipeData>(data);
-                return result.Argument == "1";
+                return result?.Argument == "1";
             }
             return false;
         }
@@ -222,7 +222,7 @@ namespace ChromePickerBroker
             {
                 var count = SendPipeDataSync<GarvetroPickerPipeData>(PickerActionType.GetISBNTransformerCount);
 
-                if (string.IsNullOrEmpty(count.Argument))
+                if (string.IsNullOrEmpty(count?.Argument))
                     return null; // Result reserviert fuer Anzahl
 
                 var result = new List<TransformerData>();
@@ -253,7 +253,7 @@ namespace ChromePickerBroker
             {
                 var result = SendPipeDataSync<GarvetroPickerPipeData>(PickerActionType.GetProjects);
 
-                return result.ArgumentEx;
+                return result?.ArgumentEx ?? "[]";
             }
             else
                 return "[]";
@@ -270,7 +270,7 @@ namespace ChromePickerBroker
                     Argument = settingnames
                 };
                 var result = SendPipeDataSync<GarvetroPickerPipeData>(data);
-                return result.Argument;
+                return result?.Argument;
             }
 
             return null;
@@ -309,7 +309,7 @@ namespace ChromePickerBroker
                     ArgumentEx = referenceIds
                 };
                 var result = SendPipeDataSync<GarvetroPickerPipeData>(data);
-                return result.Argument == "1";
+                return result?.Argument == "1";
             }
             return false;
         }
@@ -438,7 +438,9 @@ namespace ChromePickerBroker
                     BinaryWriter binWriter = new BinaryWriter(pipeStream);
                     binWriter.Write(buf, 0, intPtrSize);
                     var msgData = new byte[intPtrSize];
-                    pipeStream.Read(msgData, 0, intPtrSize);
+                    int received = 0, count;
+                    while (received < Marshal.SizeOf(typeof(T)) && (count = pipeStream.Read(msgData, received, intPtrSize - received)) > 0)
+                        received += count;
 
                     //move the received data to an data structure
                     var mem = Marshal.AllocHGlobal(msgData.Length);
@@ -481,7 +483,7 @@ namespace ChromePickerBroker
         {
             try
             {
-                return SendPipeDataSync<bool>(pipeData, content);
+                return SendPipeDataSync<GarvetroPickerPipeData>(pipeData, content)?.Argument == "1";
             }
             catch (Exception ex)
             {
@@ -545,7 +547,7 @@ namespace ChromePickerBroker
                     ArgumentEx = referenceId
                 };
                 var result = SendPipeDataSync<GarvetroPickerPipeData>(data, content);
-                return result.Argument;
+                return result?.Argument ?? "";
             }
 
             return "";
@@ -595,7 +597,7 @@ namespace ChromePickerBroker
                     Argument = identifier
                 };
                 var result = SendPipeDataSync<GarvetroPickerPipeData>(data);
-                return result.Argument == "1";
+                return result?.Argument == "1";
             }
 
             return false;
@@ -612,7 +614,7 @@ namespace ChromePickerBroker
                     Argument = identifier
                 };
                 var result = SendPipeDataSync<GarvetroPickerPipeData>(data);
-                return result.Argument == "1";
+                return result?.Argument == "1";
             }
 
             return false;
@@ -629,7 +631,7 @@ namespace ChromePickerBroker
                     ArgumentEx = obj
                 };
                 var result = SendPipeDataSync<GarvetroPickerPipeData>(data);
-                return result.ArgumentEx;
+                return result?.ArgumentEx;
             }
             return "";
         }
