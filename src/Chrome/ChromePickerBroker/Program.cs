@@ -338,15 +338,7 @@ namespace ChromePickerBroker
 		{
 			string responseText = "{\"msg\": " + JsonConvert.ToString(msg);
 			responseText += ",\"value\": " + JsonConvert.ToString(val) + "}";
-			byte[] bytes = UTF8Encoding.UTF8.GetBytes(responseText);
-			int messageLength = bytes.Length;
-
-			Stream os = Console.OpenStandardOutput();
-			os.WriteByte((Byte)((messageLength >> 0) & 0xFF));
-			os.WriteByte((Byte)((messageLength >> 8) & 0xFF));
-			os.WriteByte((Byte)((messageLength >> 16) & 0xFF));
-			os.WriteByte((Byte)((messageLength >> 24) & 0xFF));
-			os.Write(bytes, 0, bytes.Length);
+			WriteJSONResponse(responseText);
 		}
 
 		private static void WriteJSONResponse(string response)
@@ -361,17 +353,7 @@ namespace ChromePickerBroker
 
 		private static void WriteJSONResponse2(string response)
 		{
-
-
-			byte[] bytes = UTF8Encoding.UTF8.GetBytes(response);
-			int messageLength = bytes.Length;
-
-			Stream os = Console.OpenStandardOutput();
-			os.WriteByte((Byte)((messageLength >> 0) & 0xFF));
-			os.WriteByte((Byte)((messageLength >> 8) & 0xFF));
-			os.WriteByte((Byte)((messageLength >> 16) & 0xFF));
-			os.WriteByte((Byte)((messageLength >> 24) & 0xFF));
-			os.Write(bytes, 0, bytes.Length);
+			WriteJSONResponse(response);
 		}
 	}
 }
