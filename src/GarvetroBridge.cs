@@ -317,7 +317,7 @@ namespace ChromePickerBroker
         [HandleProcessCorruptedStateExceptions]
         internal static SafeFileHandle CreateFile(uint access)
         {
-            SafeFileHandle hPipe = NativeMethods.CreateFile(GarvetroPipeName, access, 0, IntPtr.Zero, 3, 1073741824, IntPtr.Zero);
+            SafeFileHandle hPipe = NativeMethods.CreateFile(GarvetroPipeName, access, 0, IntPtr.Zero, NativeMethods.OPEN_EXISTING, NativeMethods.FILE_FLAG_OVERLAPPED, IntPtr.Zero);
             if (hPipe.IsInvalid)
             {
                 hPipe.Close();
