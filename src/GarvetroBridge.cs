@@ -176,8 +176,7 @@ namespace ChromePickerBroker
                 var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\FensaTor\Garvetro 6");
                 if (key != null)
                 {
-                    garvetroPath = Microsoft.Win32.Registry.CurrentUser
-                        .OpenSubKey(@"Software\FensaTor\Garvetro 6").GetValue("Path").ToString();
+                    garvetroPath = key.GetValue("Path").ToString();
                     if (File.Exists(garvetroPath))
                     {
                         return garvetroPath;
@@ -339,7 +338,7 @@ namespace ChromePickerBroker
             try
             {
                 var fileMappingName = "Local\\GarvetroPickerFileMapping";
-                var fileMappingSize = (int)((2 * (content.ToCharArray().Length)));
+                var fileMappingSize = 2 * content.Length;
                 hMapFile =
                     NativeMethods.CreateFileMapping(new IntPtr(-1), IntPtr.Zero,
                         NativeMethods.FileProtection.ReadWrite, 0,
@@ -358,7 +357,7 @@ namespace ChromePickerBroker
                  if(hFilePath == IntPtr.Zero)
                     return default(T);
                  
-                Marshal.Copy(content.ToCharArray(), 0, hFilePath, content.ToCharArray().Length);
+                Marshal.Copy(content.ToCharArray(), 0, hFilePath, content.Length);
 
                 data.FileMappingName = fileMappingName;
                 data.FileMappingSize = (uint)fileMappingSize;

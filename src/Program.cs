@@ -42,7 +42,6 @@ namespace ChromePickerBroker
 		{
 			StringBuilder input = new StringBuilder();
 			int length = 0;
-			byte[] bytes = new byte[4];
 
 			try
 			{
@@ -254,7 +253,7 @@ namespace ChromePickerBroker
 							case "SendTitleData":
 								{
 									string result = GarvetroBridge.SendTitleData(value, fieldName, referenceId);
-									responseText = result.ToString().ToLowerInvariant();
+									responseText = result.ToLowerInvariant();
 									WriteResponse("Success", responseText);
 									break;
 								}
