@@ -333,7 +333,7 @@ namespace ChromePickerBroker
                 return SendPipeDataSync<T>(data);
 
             var hMapFile = IntPtr.Zero;
-            var hFilePath = IntPtr.Zero;
+            var mapView = IntPtr.Zero;
 
             try
             {
@@ -347,27 +347,27 @@ namespace ChromePickerBroker
                 if (hMapFile == IntPtr.Zero)
                     return default(T);
 
-                hFilePath = NativeMethods.MapViewOfFile(
+                mapView = NativeMethods.MapViewOfFile(
                     hMapFile,
                     NativeMethods.FileMapAccess.FileMapAllAccess,
                     0,
                     0,
                     fileMappingSize);
 
-                 if(hFilePath == IntPtr.Zero)
+                 if(mapView == IntPtr.Zero)
                     return default(T);
                  
-                Marshal.Copy(content.ToCharArray(), 0, hFilePath, content.Length);
+                Marshal.Copy(content.ToCharArray(), 0, mapView, content.Length);
 
                 data.FileMappingName = fileMappingName;
                 data.FileMappingSize = (uint)fileMappingSize;
 
                 T result = SendPipeDataSync<T>(data);
 
-                if (hFilePath != IntPtr.Zero)
+                if (mapView != IntPtr.Zero)
                 {
-                    NativeMethods.UnmapViewOfFile(hFilePath);
-                    hFilePath = IntPtr.Zero;
+                    NativeMethods.UnmapViewOfFile(mapView);
+                    mapView = IntPtr.Zero;
                 }
                 if (hMapFile != IntPtr.Zero)
                 {
@@ -379,10 +379,10 @@ namespace ChromePickerBroker
             }
             finally
             {
-                if (hFilePath != IntPtr.Zero)
+                if (mapView != IntPtr.Zero)
                 {
-                    NativeMethods.UnmapViewOfFile(hFilePath);
-                    hFilePath = IntPtr.Zero;
+                    NativeMethods.UnmapViewOfFile(mapView);
+                    mapView = IntPtr.Zero;
                 }
                 if (hMapFile != IntPtr.Zero)
                 {
